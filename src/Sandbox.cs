@@ -1,0 +1,10 @@
+namespace belviza.Bradetro.Scripts
+{
+    /// <summary>
+    /// Empty class with no members or behaviour of its own.
+    /// </summary>
+    public class Sandbox
+    {
+
+    }
+}
