@@ -108,7 +108,8 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float deltaTime, time, timeScale = 1.0F;
+        internal static float time;
+        public static float deltaTime, timeScale = 1.0F;
         public static readonly float fixedDeltaTime = 0.02F;
     }
 

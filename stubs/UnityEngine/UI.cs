@@ -83,7 +83,16 @@ namespace UnityEngine
                     return;
                 }
 
-                Type(line);
+                try
+                {
+                    Type(line);
+                }
+                catch (Exception exception)
+                {
+                    // As in Unity, a handler's exception is logged and the window goes on.
+                    Console.Error.WriteLine(exception);
+                }
+
                 Print();
             }
         }
