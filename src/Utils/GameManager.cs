@@ -102,8 +102,8 @@ namespace belviza.Bradetro.Scripts.Utils
                         yield return new WaitForFixedUpdate();
                         Time.timeScale = 0.0F;
                         
-                        OnDataSent();
                         _command = Command.None;
+                        OnDataSent();
                         break;
                     
                     case Command.Quit:
