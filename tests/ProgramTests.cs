@@ -11,6 +11,8 @@ namespace belviza.Bradetro.Tests
         public void ClientResetsStepsAndQuits()
         {
             using var game = new Game(_home, "-batchmode", "-P", "13100", "-T", "1", "-R", "8");
+            // Batch mode plays within the first frame, which ends with the screen.
+            game.Screen();
             using var stream = Game.Connect(13100);
 
             Assert.Equal([0, 0], Game.Send(stream, 1, 0, 8)[..2]);
