@@ -1,3 +1,7 @@
+using belviza.Bradetro.Scripts.Utils;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
 namespace belviza.Bradetro.Tests
 {
     /// <summary>
@@ -70,6 +74,24 @@ namespace belviza.Bradetro.Tests
         }
 
         [Fact]
+        public void ADestroyedSingletonMakesWayForANewOne()
+        {
+            var first = new GameObject(nameof(Probe)).AddComponent<Probe>();
+            Object.Destroy(first.gameObject);
+            Host.Frame(0.0F);
+
+            // The next one read is made, and it stays rather than destroying itself as a duplicate.
+            Probe second = Singleton<Probe>.Instance;
+            Host.Frame(0.0F);
+            Assert.True(second);
+            Assert.Same(second, Singleton<Probe>.Instance);
+        }
+
+        private sealed class Probe : Singleton<Probe>
+        {
+        }
+
+        [Fact]
         public void AcceptedEditsAreLoggedAndKept()
         {
             using (var game = new Game(_home))
@@ -78,12 +100,12 @@ namespace belviza.Bradetro.Tests
                 Assert.Contains("Console: Port was set to 13002.", game.Type("Port 13002"));
                 Assert.Contains("Console: Ip was set to 127.0.0.2.", game.Type("IP 127.0.0.2"));
                 Assert.Contains("Console: Resolution was set to 16.", game.Type("Resolution 16"));
-                Assert.Contains("Console: Timescale was set to 0.", game.Type("Timescale 0"));
+                Assert.Contains("Console: Timescale was set to 0.5.", game.Type("Timescale 0.5"));
                 game.Close();
             }
 
             using var next = new Game(_home);
-            Assert.Contains("Console: IP: 127.0.0.2, Port: 13002, TimeScale: 0, Resolution: 16", next.Screen());
+            Assert.Contains("Console: IP: 127.0.0.2, Port: 13002, TimeScale: 0.5, Resolution: 16", next.Screen());
         }
 
         [Fact]

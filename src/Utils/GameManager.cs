@@ -157,6 +157,8 @@ namespace belviza.Bradetro.Scripts.Utils
             
             // Camera
             Camera.targetTexture.Release();
+            // Release keeps the texture object, and each Play makes a new one, so this one is destroyed.
+            Destroy(Camera.targetTexture);
             
             // Server
             _server.Stop();

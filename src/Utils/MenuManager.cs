@@ -177,8 +177,8 @@ namespace belviza.Bradetro.Scripts.Utils
 
         private void OnTimescale(string value)
         {
-            // Zero is accepted and gives a step with no simulated time.
-            if (float.TryParse(value, out float number) && number >= 0.0F)
+            // Zero is refused: no fixed update runs at time scale zero, so a Step would never end.
+            if (float.TryParse(value, out float number) && number > 0.0F)
             {
                 _timescale = number;
                 timescale.text = value;
@@ -269,7 +269,13 @@ namespace belviza.Bradetro.Scripts.Utils
                     case "-T":
                     case "--timescale":
                         ++i;
-                        number3 = float.Parse(arguments[i], CultureInfo.InvariantCulture);
+                        float number = float.Parse(arguments[i], CultureInfo.InvariantCulture);
+                        // Refused as at the menu, so the saved or default value stays.
+                        if (number > 0.0F)
+                        {
+                            number3 = number;
+                        }
+
                         break;
                 }
             }

@@ -16,7 +16,7 @@ namespace belviza.Bradetro.Scripts.Utils
         /// _instance is set only in Awake. AddComponent runs Awake immediately, so a created
         /// component registers itself.
         /// </summary>
-        public static T Instance => _instance is null ? FindOrCreateComponentOfType() : _instance;
+        public static T Instance => _instance == null ? FindOrCreateComponentOfType() : _instance;
 
         private static T FindOrCreateComponentOfType()
         {
@@ -30,7 +30,7 @@ namespace belviza.Bradetro.Scripts.Utils
 
         protected virtual void Awake()
         {
-            if (_instance is null)
+            if (_instance == null)
             {
                 _instance = this as T;
                 DontDestroyOnLoad(gameObject);

@@ -35,11 +35,24 @@ namespace UnityEngine
         public static implicit operator bool(Object value) => value is not null && !value.destroyed;
 
         /// <summary>
-        /// Takes effect at the end of the frame, with the object's children.
+        /// A destroyed object equals null, as Unity's do.
+        /// </summary>
+        public static bool operator ==(Object x, Object y) => ReferenceEquals(x, y) || !x && !y;
+
+        public static bool operator !=(Object x, Object y) => !(x == y);
+
+        public override bool Equals(object other) => base.Equals(other);
+
+        public override int GetHashCode() => base.GetHashCode();
+
+        /// <summary>
+        /// A GameObject goes at the end of the frame, with its children; an asset such as a
+        /// texture goes at once.
         /// </summary>
         public static void Destroy(Object value)
         {
-            foreach (GameObject gameObject in ((GameObject) value).Tree()) gameObject.dying = true;
+            if (value is not GameObject root) value.destroyed = true;
+            else foreach (GameObject gameObject in root.Tree()) gameObject.dying = true;
         }
 
         public static void DontDestroyOnLoad(Object target) => ((GameObject) target).kept = true;
