@@ -236,9 +236,9 @@ namespace belviza.Bradetro.Scripts.Utils
             string host = PlayerPrefs.GetString("IP", "127.0.0.1");
             // The saved or default port is offset per instance, so the second process defaults to
             // 13001. A port given on the command line is not offset.
-            int number1 = PlayerPrefs.GetInt("Port", 13000) + Singleton<GameManager>.Instance.InstanceNo;
-            int number2 = PlayerPrefs.GetInt("Resolution", 768);
-            float number3 = PlayerPrefs.GetFloat("Timescale", 0.02F);
+            int launchPort = PlayerPrefs.GetInt("Port", 13000) + Singleton<GameManager>.Instance.InstanceNo;
+            int launchResolution = PlayerPrefs.GetInt("Resolution", 768);
+            float launchTimescale = PlayerPrefs.GetFloat("Timescale", 0.02F);
 
             // Parameter Parsing
             string[] arguments = Environment.GetCommandLineArgs();
@@ -257,13 +257,13 @@ namespace belviza.Bradetro.Scripts.Utils
                     case "-P":
                     case "--port":
                         ++i;
-                        number1 = int.Parse(arguments[i], CultureInfo.InvariantCulture);
+                        launchPort = int.Parse(arguments[i], CultureInfo.InvariantCulture);
                         break;
                     
                     case "-R":
                     case "--resolution":
                         ++i;
-                        number2 = int.Parse(arguments[i], CultureInfo.InvariantCulture);
+                        launchResolution = int.Parse(arguments[i], CultureInfo.InvariantCulture);
                         break;
                     
                     case "-T":
@@ -273,7 +273,7 @@ namespace belviza.Bradetro.Scripts.Utils
                         // Refused as at the menu, so the saved or default value stays.
                         if (number > 0.0F)
                         {
-                            number3 = number;
+                            launchTimescale = number;
                         }
 
                         break;
@@ -287,16 +287,16 @@ namespace belviza.Bradetro.Scripts.Utils
                 ip.text = host;
                 
                 // Port
-                _port = number1;
+                _port = launchPort;
                 port.text = _port.ToString(CultureInfo.InvariantCulture);
                 
                 // Resolution
-                _size = number2;
-                size.text = number2.ToString(CultureInfo.InvariantCulture);
+                _size = launchResolution;
+                size.text = launchResolution.ToString(CultureInfo.InvariantCulture);
                 
                 // Timescale
-                _timescale = number3;
-                timescale.text = number3.ToString(CultureInfo.InvariantCulture);
+                _timescale = launchTimescale;
+                timescale.text = launchTimescale.ToString(CultureInfo.InvariantCulture);
             }
 
             Log($"IP: {ip.text}, Port: {port.text}, TimeScale: {timescale.text}, Resolution: {size.text}");
