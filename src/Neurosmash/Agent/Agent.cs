@@ -73,7 +73,6 @@ namespace belviza.Bradetro.Scripts.Neurosmash.Agent
             // re-aiming.
             while (other)
             {
-                var xy = variance * Random.insideUnitCircle;
                 // The aim is recomputed only once per cooldown, so between samples the agent keeps
                 // turning toward a stale, noisy point.
                 _target = Quaternion.LookRotation(other.transform.position + Error - transform.position);
